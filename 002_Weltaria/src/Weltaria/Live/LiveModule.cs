@@ -1,6 +1,7 @@
 namespace Weltaria.Live;
 
 using System.Buffers.Binary;
+using System.IO;
 using System.Runtime.InteropServices;
 using Weltaria.Core;
 using Microsoft.Win32.SafeHandles;

@@ -90,6 +90,9 @@ static class Program
     }
     static void RemoveLegacyShortcut(string folder,string exe)
     {
+        // Only an older name than today's goes, so the shortcut just made stays.
+        const string legacy="Weltaria Live.lnk";var path=Path.Combine(folder,legacy);
+        if(!legacy.Equals(InstallIdentity.Shortcut,StringComparison.OrdinalIgnoreCase)&&File.Exists(path))File.Delete(path);
     }
     static void Install(string target,bool desktop,bool qa)
     {
