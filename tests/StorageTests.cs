@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace Weltaria.Tests;
 
 /// <summary>
@@ -35,7 +37,12 @@ public class StorageTests : IDisposable
     [Fact]
     public void OnlyTheHundredNewestStay()
     {
-        for (var i = 0; i <= 100; i++) Storage.Save(Encounter(i.ToString()));
+        for (var i = 0; i < 100; i++) Storage.Save(Encounter(i.ToString()));
+        // Write times a minute apart in saving order, as the file system's clock may give several
+        // files the same one.
+        foreach (var file in Directory.GetFiles(Storage.History))
+            File.SetLastWriteTimeUtc(file, DateTime.UnixEpoch.AddMinutes(int.Parse(JsonSerializer.Deserialize<Encounter>(File.ReadAllText(file))!.Character)));
+        Storage.Save(Encounter("100"));
         var loaded = Storage.Load();
         Assert.Equal(100, Directory.GetFiles(Storage.History).Length);
         Assert.DoesNotContain(loaded, e => e.Character == "0");
