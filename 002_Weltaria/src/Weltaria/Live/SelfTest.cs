@@ -22,9 +22,9 @@ internal static class SelfTest
     internal static readonly string[] Enemies = ["Wolf", "Goblin"];
     internal static readonly double[] EnemyHealth = [1000, 800], Drops = [150, 75.5];
 
-    internal static GameScene Build()
+    internal static GameScene Build(ulong start = 0x1000_0000)
     {
-        var image = new GameImage();
+        var image = new GameImage(start);
         const int I32 = GameImage.I32, F64 = GameImage.F64, Bool = GameImage.Bool, Obj = GameImage.Obj, Arr = GameImage.Arr;
         var attributesType = image.Type("ent.UnitAttributes", 0, ("health", F64));
         var unitType = image.Type("ent.Unit", 0, ("kind", Obj), ("attributes", Obj));
@@ -127,13 +127,19 @@ internal sealed class GameImage : IMemory
     readonly Dictionary<ulong, (string Name, int Kind)[]> layouts = [];
     readonly Dictionary<int, ulong> kinds = [];
     readonly ulong stringType, arrayType;
-    ulong next = 0x1000_0000;
+    ulong next;
 
-    internal GameImage()
+    internal GameImage(ulong start = 0x1000_0000)
     {
+        next = start;
         stringType = Type("String", 0, ("bytes", Obj), ("length", I32));
         arrayType = Type("hl.types.ArrayObj", 0, ("length", I32), ("array", Obj));
     }
+
+    /// <summary>
+    /// The blocks at their addresses, which the game's stand-in copies into its own memory.
+    /// </summary>
+    internal IReadOnlyList<(ulong Start, byte[] Data)> Blocks => blocks;
 
     (byte[] Data, int At) Find(ulong address, int size)
     {
