@@ -63,13 +63,22 @@ public partial class App : Application
 
     private async Task Probe(string path)
     {
-        using var reader = new WeltariaReader();
-        reader.Start();
-        // Collects whatever the reader gathers during a fixed five-second window before draining
-        // it.
-        await Task.Delay(5000);
-        File.WriteAllText(path, JsonSerializer.Serialize(new { messages = reader.Drain(), running = false }));
-        Shutdown(0);
+        try
+        {
+            using var reader = new WeltariaReader();
+            reader.Start();
+            // Collects whatever the reader gathers during a fixed five-second window before draining
+            // it.
+            await Task.Delay(5000);
+            File.WriteAllText(path, JsonSerializer.Serialize(new { messages = reader.Drain(), running = false }));
+            Shutdown(0);
+        }
+        catch
+        {
+            // The task is discarded, so a failure, such as a missing output folder, ends the app
+            // here with code 1.
+            Shutdown(1);
+        }
     }
 
     protected override void OnExit(ExitEventArgs e)
