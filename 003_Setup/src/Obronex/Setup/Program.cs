@@ -104,7 +104,7 @@ static class Program
         foreach(var process in Process.GetProcessesByName(InstallIdentity.InternalName))try{if(process.MainModule?.FileName?.Equals(exe,StringComparison.OrdinalIgnoreCase)==true)throw new IOException("Ferme Weltaria Live avant de poursuivre l’installation.");}catch(System.ComponentModel.Win32Exception){}
         foreach(var file in Files){var path=Path.Combine(target,file);if(File.Exists(path)&&File.GetAttributes(path).HasFlag(FileAttributes.ReparsePoint))throw new IOException("Un fichier d’installation est un lien.");}
         Directory.CreateDirectory(target);var stage=Path.Combine(target,".setup-"+Guid.NewGuid().ToString("N"));Directory.CreateDirectory(stage);
-        var moved=new List<string>();var created=new List<string>();
+        var moved=new List<string>();var created=new List<string>();string? key=null;object? previous=null;
         try
         {
             using var hashes=JsonDocument.Parse(Resource("Payload.json"));using var archive=new ZipArchive(Resource("Payload.zip"));
@@ -128,7 +128,7 @@ static class Program
             // Build metadata after '+' is dropped, so 1.2.3+abc becomes 1.2.3.
             var version=FileVersionInfo.GetVersionInfo(exe).ProductVersion?.Split('+')[0] ?? "0.8.125";
             // The test entry's uninstall command also passes --qa and the folder.
-            var key=qa?QaKey(target):$@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{InstallIdentity.RegistryName}";using(var k=Registry.CurrentUser.CreateSubKey(key)){k.SetValue("DisplayName",InstallIdentity.Brand);k.SetValue("DisplayVersion",version);k.SetValue("Publisher","Obronex");k.SetValue("InstallLocation",target);k.SetValue("DisplayIcon",exe);k.SetValue("UninstallString","\""+Path.Combine(target,"Uninstall.exe")+"\""+(qa?" --qa \""+target+"\"":""));k.SetValue("NoModify",1);k.SetValue("NoRepair",1);}
+            key=qa?QaKey(target):$@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{InstallIdentity.RegistryName}";using(var old=Registry.CurrentUser.OpenSubKey(key))previous=old?.GetValue("DisplayVersion");using(var k=Registry.CurrentUser.CreateSubKey(key)){k.SetValue("DisplayName",InstallIdentity.Brand);k.SetValue("DisplayVersion",version);k.SetValue("Publisher","Obronex");k.SetValue("InstallLocation",target);k.SetValue("DisplayIcon",exe);k.SetValue("UninstallString","\""+Path.Combine(target,"Uninstall.exe")+"\""+(qa?" --qa \""+target+"\"":""));k.SetValue("NoModify",1);k.SetValue("NoRepair",1);}
             if(qa)
             {
                 var programs=Path.Combine(target,InstallIdentity.Shortcut);
@@ -150,6 +150,8 @@ static class Program
             // would fail.
             foreach(var file in created)File.Delete(Path.Combine(target,file));
             foreach(var file in moved)File.Move(Path.Combine(stage,file+".old"),Path.Combine(target,file));
+            // The uninstall entry goes back too: removed if this run made it, else its old version.
+            if(key!=null){if(previous==null)Registry.CurrentUser.DeleteSubKeyTree(key,false);else using(var k=Registry.CurrentUser.CreateSubKey(key))k.SetValue("DisplayVersion",previous);}
             throw;
         }
         finally
