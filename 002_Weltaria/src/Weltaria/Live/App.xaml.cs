@@ -24,8 +24,9 @@ public partial class App : Application
             catch (Exception error)
             {
                 // Failures are written to the same output path as a JSON error object with exit
-                // code 1, so a caller can always read a result file.
-                File.WriteAllText(e.Args[1], JsonSerializer.Serialize(new { error = error.ToString() }));
+                // code 1, so a caller can read a result file; where that path can't be written
+                // either, such as in a missing folder, exit code 1 alone tells of it.
+                try { File.WriteAllText(e.Args[1], JsonSerializer.Serialize(new { error = error.ToString() })); } catch { }
                 Shutdown(1);
             }
             return;
