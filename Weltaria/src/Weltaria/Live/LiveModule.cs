@@ -198,27 +198,27 @@ internal sealed class HashLink
                 for (var i = 0; i < count; i++)
                 {
                     var entry = table + (ulong)i * 24;
-                    var short_name = Utf16(Ptr(entry));
+                    var fieldName = Utf16(Ptr(entry));
                     var kind = Int(Ptr(entry + 8));
-                    if (short_name.Length == 0 || kind is < 0 or > 23)
+                    if (fieldName.Length == 0 || kind is < 0 or > 23)
                         return null;
-                    level.Add((short_name, kind));
+                    level.Add((fieldName, kind));
                 }
                 levels.Add(level.ToArray());
             }
             // Levels were collected child-first. Reversing them puts inherited fields first,
             // matching the order of the offset table.
             var data = levels.AsEnumerable().Reverse().SelectMany(x => x).ToArray();
-            var name_table = Ptr(Ptr(type + 8) + 72);
-            var size = Int(name_table + 16);
-            if (data.Length == 0 || data.Length != Int(name_table + 8) || size is < 8 or > 65536) return null;
+            var runtime = Ptr(Ptr(type + 8) + 72);
+            var size = Int(runtime + 16);
+            if (data.Length == 0 || data.Length != Int(runtime + 8) || size is < 8 or > 65536) return null;
             int[]? offsets = null;
             // These candidate slots are probed in turn. A slot is accepted only if every offset
             // lies in [8, size) and the offsets rise strictly, e.g. 8, 16, 24 for three fields in
             // a 32-byte object.
-            foreach (var field in new[] { 40, 32, 48, 24, 56 })
+            foreach (var slot in new[] { 40, 32, 48, 24, 56 })
             {
-                var at = Ptr(name_table + (ulong)field);
+                var at = Ptr(runtime + (ulong)slot);
                 if (memory.Read(at, data.Length * 4) is not { } raw) continue;
                 var candidate = Enumerable.Range(0, data.Length)
                     .Select(i => BinaryPrimitives.ReadInt32LittleEndian(raw.AsSpan(i * 4, 4))).ToArray();
@@ -300,17 +300,15 @@ internal sealed class HashLink
         var total = Number(result, "_amount");
         var target = Object(result, "target");
         var skill = Object(result, "baseSkill");
-        var hits = Address(result, "_hitCount", 3);
-        var count = Int(hits);
-        var critical = Address(result, "_critical", 7);
-        var critical_flag = Byte(critical);
+        var count = Int(Address(result, "_hitCount", 3));
+        var criticalFlag = Byte(Address(result, "_critical", 7));
         var kind = Text(skill, "kind");
         // Damage to the local hero itself is rejected. A failed read of count or the critical flag
         // fails its range check here.
         if (target == hero || !Pointer(target) || !Pointer(skill) || !double.IsFinite(total) || total <= 0 || total >= 100_000_000
-            || count is < 1 or > 10000 || critical_flag > 1 || kind.Length == 0) return null;
+            || count is < 1 or > 10000 || criticalFlag > 1 || kind.Length == 0) return null;
         // The first value joins every decoded field, with the amount written in round-trip form.
-        return new($"{result:X}:{skill:X}:{target:X}:{count}:{total:R}:{critical_flag}", kind, total, critical_flag == 1, Text(target, "kind"));
+        return new($"{result:X}:{skill:X}:{target:X}:{count}:{total:R}:{criticalFlag}", kind, total, criticalFlag == 1, Text(target, "kind"));
     }
 }
 
@@ -333,8 +331,8 @@ internal sealed class GameAnchor
     }
     private ulong Instance(ulong app)
     {
-        var statically_reachable = hl.Object(app, "inst");
-        return hl.Class(statically_reachable) == "GameApp" ? statically_reachable : hl.ByClass(app, "GameApp");
+        var instance = hl.Object(app, "inst");
+        return hl.Class(instance) == "GameApp" ? instance : hl.ByClass(app, "GameApp");
     }
     internal ulong Current => Instance(staticApp);
     internal ulong Hero => hl.Object(Current, "hero") is var hero && hl.Class(hero) == "ent.Hero" ? hero : hl.ByClass(Current, "ent.Hero");
