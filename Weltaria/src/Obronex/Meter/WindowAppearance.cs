@@ -14,10 +14,10 @@ internal static class WindowAppearance
     internal static bool ApplyBackdrop(Window window)
     {
         var hwnd = new WindowInteropHelper(window).Handle;
-        int dark = 1, mica = 2, rounded = 3;
+        int dark = 1, rounded = 2, backdrop = 3;
         DwmSetWindowAttribute(hwnd, 20, ref dark, sizeof(int));
-        DwmSetWindowAttribute(hwnd, 33, ref mica, sizeof(int));
-        return DwmSetWindowAttribute(hwnd, 38, ref rounded, sizeof(int)) >= 0;
+        DwmSetWindowAttribute(hwnd, 33, ref rounded, sizeof(int));
+        return DwmSetWindowAttribute(hwnd, 38, ref backdrop, sizeof(int)) >= 0;
     }
 
     public static void Apply(Window window)
@@ -25,8 +25,8 @@ internal static class WindowAppearance
         var hwnd = new WindowInteropHelper(window).Handle;
         int enabled = 1;
         DwmSetWindowAttribute(hwnd, 20, ref enabled, sizeof(int)); // immersive dark title bar
-        int rounded = 3;
-        DwmSetWindowAttribute(hwnd, 38, ref rounded, sizeof(int)); // system backdrop
+        int backdrop = 3;
+        DwmSetWindowAttribute(hwnd, 38, ref backdrop, sizeof(int)); // system backdrop
         // Read that way, this value is RGB #192129.
         int caption = 0x00292119; // COLORREF is 0x00BBGGRR.
         DwmSetWindowAttribute(hwnd, 35, ref caption, sizeof(int)); // caption colour
