@@ -22,8 +22,7 @@ internal static class LiveCombatVisuals
         fraction = Math.Clamp(fraction, 0, 1);
         fill.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(fraction, GridUnitType.Star) });
         fill.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - fraction, GridUnitType.Star) });
-        var color = (Color)ColorConverter.ConvertFromString(accent)!;
-        fill.Children.Add(new Border { Background = new LinearGradientBrush(Color.FromArgb(130, color.R, color.G, color.B), Color.FromArgb(75, color.R, color.G, color.B), 90) });
+        fill.Children.Add(new Border { Background = new LinearGradientBrush(Color.FromArgb(130, accentColor.R, accentColor.G, accentColor.B), Color.FromArgb(75, accentColor.R, accentColor.G, accentColor.B), 90) });
         surface.Children.Add(fill);
         // The clip is rebuilt on every resize so the fill follows the 11-pixel rounded corners at
         // the current size; before the first layout no clip is set.

@@ -108,13 +108,12 @@ internal static class OverlayUi
     internal static Expander Fold(string title, UIElement content)
     {
         var fold = new Expander { Header = title, Content = Card(content), Foreground = Color("#DCE8FA"), FontSize = 12, Margin = new Thickness(0, 4, 0, 4) };
-        var template =
+        fold.Template = Template(
             "<ControlTemplate xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\" xmlns:x=\"http://schemas.microsoft.com/winfx/2006/xaml\" TargetType=\"Expander\">\r\n" +
             " <StackPanel><ToggleButton IsChecked=\"{Binding IsExpanded,RelativeSource={RelativeSource TemplatedParent},Mode=TwoWay}\" Background=\"#182639\" Foreground=\"{TemplateBinding Foreground}\" BorderBrush=\"#30435D\" BorderThickness=\"1\" Padding=\"9,6\" HorizontalContentAlignment=\"Stretch\">\r\n" +
             "  <ToggleButton.Template><ControlTemplate TargetType=\"ToggleButton\"><Border x:Name=\"Shell\" Background=\"{TemplateBinding Background}\" BorderBrush=\"{TemplateBinding BorderBrush}\" BorderThickness=\"1\" CornerRadius=\"10\" Padding=\"{TemplateBinding Padding}\"><Grid><Grid.ColumnDefinitions><ColumnDefinition Width=\"*\"/><ColumnDefinition Width=\"16\"/></Grid.ColumnDefinitions><ContentPresenter VerticalAlignment=\"Center\"/><TextBlock x:Name=\"Arrow\" Grid.Column=\"1\" Text=\"›\" FontSize=\"16\" Foreground=\"#9BB8DB\" HorizontalAlignment=\"Right\" VerticalAlignment=\"Center\"/></Grid></Border><ControlTemplate.Triggers><Trigger Property=\"IsChecked\" Value=\"True\"><Setter TargetName=\"Arrow\" Property=\"Text\" Value=\"⌄\"/></Trigger><Trigger Property=\"IsMouseOver\" Value=\"True\"><Setter TargetName=\"Shell\" Property=\"BorderBrush\" Value=\"#7697BF\"/></Trigger></ControlTemplate.Triggers></ControlTemplate></ToggleButton.Template>\r\n" +
             "  <ContentPresenter Content=\"{TemplateBinding Header}\"/></ToggleButton><ContentPresenter x:Name=\"Body\" Visibility=\"Collapsed\" Margin=\"0,2,0,0\"/></StackPanel>\r\n" +
-            " <ControlTemplate.Triggers><Trigger Property=\"IsExpanded\" Value=\"True\"><Setter TargetName=\"Body\" Property=\"Visibility\" Value=\"Visible\"/></Trigger></ControlTemplate.Triggers>\r\n</ControlTemplate>";
-        fold.Template = Template(template);
+            " <ControlTemplate.Triggers><Trigger Property=\"IsExpanded\" Value=\"True\"><Setter TargetName=\"Body\" Property=\"Visibility\" Value=\"Visible\"/></Trigger></ControlTemplate.Triggers>\r\n</ControlTemplate>");
         return fold;
     }
     /// <summary>
