@@ -86,7 +86,7 @@ static class Program
     }
     static void Shortcut(string path,string exe)
     {
-        dynamic shortcut = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("Les raccourcis Windows sont indisponibles."));dynamic link=shortcut.CreateShortcut(path);link.TargetPath=exe;link.WorkingDirectory=Path.GetDirectoryName(exe);link.IconLocation=exe+",0";link.Description="Weltaria Live";link.Save();
+        dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell") ?? throw new IOException("Les raccourcis Windows sont indisponibles."));dynamic link=shell.CreateShortcut(path);link.TargetPath=exe;link.WorkingDirectory=Path.GetDirectoryName(exe);link.IconLocation=exe+",0";link.Description="Weltaria Live";link.Save();
     }
     static void RemoveLegacyShortcut(string folder,string exe)
     {
@@ -131,13 +131,11 @@ static class Program
             key=qa?QaKey(target):$@"Software\Microsoft\Windows\CurrentVersion\Uninstall\{InstallIdentity.RegistryName}";using(var old=Registry.CurrentUser.OpenSubKey(key))previous=old?.GetValue("DisplayVersion");using(var k=Registry.CurrentUser.CreateSubKey(key)){k.SetValue("DisplayName",InstallIdentity.Brand);k.SetValue("DisplayVersion",version);k.SetValue("Publisher","Obronex");k.SetValue("InstallLocation",target);k.SetValue("DisplayIcon",exe);k.SetValue("UninstallString","\""+Path.Combine(target,"Uninstall.exe")+"\""+(qa?" --qa \""+target+"\"":""));k.SetValue("NoModify",1);k.SetValue("NoRepair",1);}
             if(qa)
             {
-                var programs=Path.Combine(target,InstallIdentity.Shortcut);
-                Shortcut(programs,exe);RemoveLegacyShortcut(target,exe);
+                Shortcut(Path.Combine(target,InstallIdentity.Shortcut),exe);RemoveLegacyShortcut(target,exe);
             }
             else
             {
-                var programs=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),InstallIdentity.Shortcut);
-                Shortcut(programs,exe);
+                Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),InstallIdentity.Shortcut),exe);
                 if(desktop)Shortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),InstallIdentity.Shortcut),exe);
                 RemoveLegacyShortcut(Environment.GetFolderPath(Environment.SpecialFolder.Programs),exe);
                 RemoveLegacyShortcut(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),exe);
